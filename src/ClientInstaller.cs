@@ -10,7 +10,7 @@ using System.Drawing;
 
 internal class ClientInstaller : Form {
     const string Version = "0.5.22-beta.1";
-    const string Hash = "36ac5d237de017c46304a982e4c4108a7c48d8d705e9c0a30d01ac4df5311614";
+    const string Hash = "57f5fe05717a0a10f6351ba4c6053c2a290032a267ec7c36f0ed8a56ffc6aff2";
     TextBox directory; Label heading; Label hint; Label status; ProgressBar progress; static string installWarning = "";
     Button browse; Button next; bool working; bool complete;
     public ClientInstaller() {

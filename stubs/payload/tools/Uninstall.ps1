@@ -1,0 +1,1 @@
+# Stand-in for the client package's uninstaller: registers no uninstall entry.
