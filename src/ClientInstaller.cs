@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Net.Sockets;
@@ -95,7 +96,7 @@ internal class ClientInstaller : Form {
         // In silent mode, the exit code 0 or 1 and the files beside the installer carry the
         // result: install-progress.txt on success, install-error.txt with the full exception on
         // failure.
-        if(args.Length==2 && (args[0]=="--target" || args[0]=="--target-with-shortcuts")) try { System.Collections.Generic.List<string> steps=new System.Collections.Generic.List<string>(); Install(args[1], delegate(int n,string t){ steps.Add(n+" "+t); }, args[0]=="--target-with-shortcuts"); File.WriteAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"install-progress.txt"),steps.ToArray()); return 0; } catch(Exception e) { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"install-error.txt"),e.ToString()); return 1; }
+        if(args.Length==2 && (args[0]=="--target" || args[0]=="--target-with-shortcuts")) try { List<string> steps=new List<string>(); Install(args[1], delegate(int n,string t){ steps.Add(n+" "+t); }, args[0]=="--target-with-shortcuts"); File.WriteAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"install-progress.txt"),steps.ToArray()); return 0; } catch(Exception e) { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"install-error.txt"),e.ToString()); return 1; }
         Application.Run(new ClientInstaller()); return 0;
     }
 }
